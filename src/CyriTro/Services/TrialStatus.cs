@@ -1,0 +1,13 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+
+namespace CyriTro.Services;
+
+/// <summary>
+/// Record type: equality, ToString and Deconstruct all use these four fields.
+/// </summary>
+public sealed record TrialStatus(
+    bool Active,
+    DateTimeOffset? StartedAt,
+    DateTimeOffset? ExpiresAt,
+    int DaysRemaining);
