@@ -11,3 +11,13 @@ public sealed record TrialStatus(
     DateTimeOffset? StartedAt,
     DateTimeOffset? ExpiresAt,
     int DaysRemaining);
+
+/// <summary>
+/// Outcome of checking a licence file. Message tells the reason when Valid is false.
+/// </summary>
+public sealed record LicenseResult(
+    bool Valid,
+    string Message,
+    string? Customer,
+    string? LicenseId,
+    DateTimeOffset? ExpiresAt);
