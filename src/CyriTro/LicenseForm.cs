@@ -48,7 +48,7 @@ public sealed class LicenseForm : Form
         // instead.
         whatsapp.Click+=(_,_)=>{ try{System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://wa.me/525550100199?text=Hola%20Servicios%20Norte,%20quiero%20adquirir%20una%20licencia%20de%20FornoPOS."){UseShellExecute=true});}catch{Clipboard.SetText("+52 555 010 0199");} };
 
-        var buttons=new FlowLayoutPanel { Height=60, Dock=DockStyle.Top, FlowDirection=FlowDirection.LeftToRight, Padding=new Padding(15,10,0,0) };
+        var buttons=new FlowLayoutPanel { Height=100, Dock=DockStyle.Top, FlowDirection=FlowDirection.LeftToRight, Padding=new Padding(15,10,0,0) };
         buttons.Controls.Add(whatsapp);buttons.Controls.Add(copy);buttons.Controls.Add(choose);
         var wrap=new Panel{Dock=DockStyle.Fill,Padding=new Padding(45,25,45,20)};
         // Top-docked controls stack in reverse add order, so the title, added last, ends up
