@@ -71,7 +71,7 @@ public sealed class MainForm : Form
             var flags = JsonSerializer.Serialize(new { text=status, customer=license.Customer, id=license.LicenseId });
             // Registered before Source is set, so window.FORNO_LICENSE exists when page scripts
             // run.
-            _ = _webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync("window.FORNO_LICENSE="+flags+";");
+            await _webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync("window.FORNO_LICENSE="+flags+";");
             _webView.CoreWebView2.Settings.AreDevToolsEnabled=true;
             _webView.CoreWebView2.Settings.IsStatusBarEnabled=false;
             _webView.CoreWebView2.WebMessageReceived += CoreWebView2_WebMessageReceived;

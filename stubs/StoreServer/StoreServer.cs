@@ -79,7 +79,7 @@ public sealed class StoreServer : IDisposable
                     ["category"]=body["category"]?.DeepClone(),["active"]=body["active"]?.DeepClone(),["sort_order"]=body["sort_order"]?.DeepClone(),
                     ["image"]=!string.IsNullOrEmpty(image) ? image : body["remove_image"]?.GetValue<bool>()==true ? null : old?["image"]?.DeepClone(),
                     ["sizes"]=new JsonArray(body["sizes"]!.AsArray().Select((s,i)=>(JsonNode)new JsonObject{
-                        ["id"]=_nextId++,["name"]=s!["name"]?.DeepClone(),["price"]=s["price"]?.DeepClone(),["active"]=s["active"]?.DeepClone(),["sort_order"]=i}).ToArray())
+                        ["id"]=(long?)s!["id"]>0 ? (long)s["id"]! : _nextId++,["name"]=s["name"]?.DeepClone(),["price"]=s["price"]?.DeepClone(),["active"]=s["active"]?.DeepClone(),["sort_order"]=i}).ToArray())
                 };
                 if(old!=null)Menu[Menu.IndexOf(old)]=saved;else Menu.Add(saved);
                 return Ok(new JsonObject{["id"]=saved["id"]!.DeepClone()});

@@ -49,7 +49,7 @@ public sealed class BridgeTests : DataFolderTest
     public async Task AMenuProductWaitsOfflineThenTakesTheServersIdAndItsDeleteReachesTheServer()
     {
         var bridge=Bridge(_port,_notes);
-        var saved=await bridge.HandleAsync("menu.save",Json(Pizza));
+        var saved=await bridge.HandleAsync("menu.save",Json(Pizza.Replace("\"id\":0","\"id\":null")));
         var localId=(long)saved!["id"]!;
         Assert.True(localId<0);
         Assert.Equal(localId,(long)(await bridge.HandleAsync("menu",Json("{}")))!["products"]![0]!["id"]!);
@@ -60,6 +60,9 @@ public sealed class BridgeTests : DataFolderTest
         var id=(long)server.Menu.Single()["id"]!;
         Assert.Equal((id,"Pepperoni"),((long)menu.Single()!["id"]!,(string)menu.Single()!["name"]!));
         Assert.Null(server.Menu.Single()["image"]);
+        var sizeId=(long)server.Menu.Single()["sizes"]![0]!["id"]!;
+        var kept=await bridge.HandleAsync("menu.save",Json("{\"id\":"+id+",\"name\":\"Pepperoni\",\"sizes\":[{\"id\":"+sizeId+",\"name\":\"Chica\",\"price\":110,\"active\":1}]}"));
+        Assert.Equal(sizeId,(long)kept!["sizes"]![0]!["id"]!);
         Assert.Equal("{\"ok\":true}",(await bridge.HandleAsync("menu.delete",Json("{\"id\":"+id+"}")))!.ToJsonString());
         Assert.Empty(server.Menu);
         Assert.Empty((await bridge.HandleAsync("menu",Json("{}")))!["products"]!.AsArray());

@@ -230,9 +230,12 @@ ON CONFLICT(id) DO UPDATE SET data=excluded.data,updated_at=excluded.updated_at;
             int index = 0;
             foreach (JsonElement size in sizesElement.EnumerateArray())
             {
+                index++;
+                // A size the server already numbered keeps its id; a new one gets a negative id.
+                long sizeId = ReadLong(size, "id");
                 sizes.Add(new JsonObject
                 {
-                    ["id"] = -((Math.Abs(localId) + ++index)),
+                    ["id"] = sizeId > 0 ? sizeId : -(Math.Abs(localId) + index),
                     ["name"] = ReadString(size, "name"),
                     ["price"] = ReadDouble(size, "price"),
                     ["active"] = ReadLong(size, "active"),
@@ -548,7 +551,8 @@ WHERE date(sold_at)=date('now','localtime')
             : string.Empty;
 
     private static long ReadLong(JsonElement obj, string name)
-        => obj.TryGetProperty(name, out var value) && value.TryGetInt64(out long n) ? n : 0;
+        => obj.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number &&
+            value.TryGetInt64(out long n) ? n : 0;
 
     private static double ReadDouble(JsonElement obj, string name)
     {
