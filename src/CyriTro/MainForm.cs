@@ -68,10 +68,10 @@ public sealed class MainForm : Form
             var status=license.Valid
                 ? (license.ExpiresAt.HasValue ? $"Licencia activa · vence {license.ExpiresAt.Value.ToLocalTime():dd/MM/yyyy} · {(int)Math.Ceiling((license.ExpiresAt.Value-DateTimeOffset.UtcNow).TotalDays)} días" : "Licencia activa · permanente")
                 : (trial?.Active==true ? $"Prueba gratuita · {trial.DaysRemaining} día(s) restantes" : "Sin licencia activa");
-            var flags = JsonSerializer.Serialize(new { text=status, customer=license.Customer, id=license.LicenseId });
+            var licenseJson = JsonSerializer.Serialize(new { text=status, customer=license.Customer, id=license.LicenseId });
             // Registered before Source is set, so window.FORNO_LICENSE exists when page scripts
             // run.
-            await _webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync("window.FORNO_LICENSE="+flags+";");
+            await _webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync("window.FORNO_LICENSE="+licenseJson+";");
             _webView.CoreWebView2.Settings.AreDevToolsEnabled=true;
             _webView.CoreWebView2.Settings.IsStatusBarEnabled=false;
             _webView.CoreWebView2.WebMessageReceived += CoreWebView2_WebMessageReceived;
@@ -92,8 +92,7 @@ public sealed class MainForm : Form
         string? id=null;
         try
         {
-            string raw=e.WebMessageAsJson;
-            using var doc=JsonDocument.Parse(raw);
+            using var doc=JsonDocument.Parse(e.WebMessageAsJson);
             var root=doc.RootElement;
             // A missing or non-string id leaves id null, and the reply then carries a null id.
             id=root.TryGetProperty("id",out var idProperty)?idProperty.GetString():null;
